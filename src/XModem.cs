@@ -154,10 +154,9 @@ namespace BootloaderExample
 
             int index = 0;
             byte seq_num = (byte)0x01;
-            byte[] packet = new byte[XMODEM_PACKET_SIZE];
             while (index < data.Length)
             {
-                Array.Copy(data, index, packet, 0, Math.Min(XMODEM_PACKET_SIZE, data.Length - index));
+                byte[] packet = data.Skip(index).Take(XMODEM_PACKET_SIZE).ToArray();
                 byte[] frame = xmodem_make_frame(seq_num, packet);
                 for (int i = 1; true; i++)
                 {

@@ -1,0 +1,41 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Stubs;
+
+namespace LyutikUpdater.Tests
+{
+    /// <summary>
+    /// Пара виртуальных портов socat: на одном конце стенд устройства, другой - для программы
+    /// </summary>
+    sealed class DevicePair : IDisposable
+    {
+        public readonly string ProgramPort;
+        public readonly LyutikDevice Device;
+        readonly Process socat;
+        readonly Thread thread;
+
+        public DevicePair(string name, string mode, uint? serialNum = null)
+        {
+            ProgramPort = "/tmp/ttyLyutik-" + name;
+            string devicePort = "/tmp/ttyDevice-" + name;
+            File.Delete(ProgramPort);
+            File.Delete(devicePort);
+            socat = Process.Start("socat", "pty,raw,echo=0,link=" + ProgramPort + " pty,raw,echo=0,link=" + devicePort);
+            for (int i = 0; (i < 50) && !(File.Exists(ProgramPort) && File.Exists(devicePort)); i++)
+                Thread.Sleep(100);
+            Device = new LyutikDevice(devicePort, mode, serialNum);
+            thread = new Thread(Device.Run);
+            thread.Start();
+        }
+
+        public void Dispose()
+        {
+            Device.Stop();
+            thread.Join();
+            socat.Kill();
+            socat.WaitForExit();
+        }
+    }
+}
