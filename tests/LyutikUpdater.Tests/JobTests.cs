@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BootloaderExample;
 using ZenvaLia.Modbus;
 using Xunit;
@@ -119,6 +121,31 @@ namespace LyutikUpdater.Tests
                 Assert.Equal(BitConverter.ToString(pair.Device.Uid).Replace('-', ' ').ToLowerInvariant(), BootloaderHelper.getUid(port));
                 Assert.Equal(pair.Device.Uid, BootloaderHelper.getUid2(port));
                 ComPortHelper.close(port);
+            }
+        }
+
+        static string stubsDirectory([CallerFilePath] string testFile = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(testFile), "..", "..", "stubs");
+        }
+
+        [Fact]
+        public void WriteBootloaderSucceedsOnlyForExistingFile()
+        {
+            string bootloader = Path.GetTempFileName();
+            File.WriteAllBytes(bootloader, new byte[] { 1, 2, 3 });
+            string workingDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(stubsDirectory());
+            try
+            {
+                int counter = 0;
+                Assert.True(BootloaderHelper.writeBootloader(bootloader, null, ref counter));
+                Assert.False(BootloaderHelper.writeBootloader(bootloader + ".missing", null, ref counter));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(workingDirectory);
+                File.Delete(bootloader);
             }
         }
     }
