@@ -113,6 +113,18 @@ namespace LyutikUpdater.Tests
         }
 
         [Fact]
+        public void BootloaderHelpersRefuseFirmwareConsole()
+        {
+            using (DevicePair pair = new DevicePair("refuse", "console"))
+            {
+                Assert.Null(BootloaderHelper.findAndOpenBootloaderConsole(pair.ProgramPort));
+                SerialPort port = open(pair);
+                Assert.Equal(BootloaderResult.ERR_BL_NOT_RESPOND, BootloaderHelper.writeSerialNum(port, 1, DateTime.Now));
+                ComPortHelper.close(port);
+            }
+        }
+
+        [Fact]
         public void UidReadsFromInfoAndFromDevInfo()
         {
             using (DevicePair pair = new DevicePair("uid", "bootloader"))
