@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO.Ports;
 using System.Text;
 using BootloaderExample;
+using ZenvaLia.Modbus;
 using ZenvaLia.Utility;
 
 namespace Stubs
@@ -135,8 +136,7 @@ namespace Stubs
             for (int i = 2; i < len; i++)
                 frame[i] = (byte)port.ReadByte();
             Console.WriteLine("< " + BitConverter.ToString(frame, 0, Math.Max(len, 2)));
-            Crc cr = new Crc();
-            if ((len == 0) || (cr.crc16(frame, (uint)len - 2) != (frame[len - 2] | (frame[len - 1] << 8))))
+            if ((len == 0) || !new Modbus().checkResponse(frame, (uint)len))
                 return;
             if (frame[1] == 0x41)
             {
@@ -148,7 +148,7 @@ namespace Stubs
             answer[0] = 1;
             answer[1] = 0x03;
             answer[2] = (byte)(2 * count);
-            UInt16 crc = cr.crc16(answer, (uint)answer.Length - 2);
+            UInt16 crc = new Crc().crc16(answer, (uint)answer.Length - 2);
             answer[answer.Length - 2] = (byte)(crc & 0xFF);
             answer[answer.Length - 1] = (byte)(crc >> 8);
             port.Write(answer, 0, answer.Length);
