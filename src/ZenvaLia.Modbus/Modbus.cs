@@ -81,7 +81,7 @@ namespace ZenvaLia.Modbus
             size = 2 + 2 + 2 + 2;
             if( mB_Functions == MB_Functions.MB_WRITE_MULTIPLE_REGISTERS )
             {
-                size += count*2;
+                size += count*2 + 1;
             }
             if (mB_Functions == MB_Functions.MB_USER_FUNCTION_65)
             {
@@ -98,7 +98,7 @@ namespace ZenvaLia.Modbus
             {
                 case MB_Functions.MB_WRITE_SINGLE_REGISTER:
                     {
-                        
+                        MbCount = 8;
                         if (val != null)
                         {
                             buf[index++] = (byte)((addrMM & 0xFF00)>>8);
@@ -111,6 +111,7 @@ namespace ZenvaLia.Modbus
                     
                 case MB_Functions.MB_WRITE_MULTIPLE_REGISTERS:
                     {
+                        MbCount = 8;
 
                         if (val != null)
                         {
@@ -118,6 +119,7 @@ namespace ZenvaLia.Modbus
                             buf[index++] = (byte)(addrMM & 0x00FF);
                             buf[index++] = (byte)((count & 0xFF00) >> 8);
                             buf[index++] = (byte)(count & 0x00FF);
+                            buf[index++] = (byte)(count * 2);
                             for (int i = 0;i < val.Length; i++)  
                             {
                                 buf[index++] = (byte)((val[i] & 0xFF00) >> 8);
@@ -172,72 +174,80 @@ namespace ZenvaLia.Modbus
             if (serial == null)
                 return null;
             MutexIOMb_.WaitOne();
-            byte[] buf = GenerateRequest(addrMb, mB_Functions, addrMM, count, val);
-            byte[] respbuf = null;
-            if (serial.IsOpen)
+            try
             {
-                serial.Write(buf, 0, buf.Length);
-            }
-            else
-            {
-                MutexIOMb_.Set();
-                return respbuf;
-            }
-            counterSend++;
-            
-           
-            bool simerr = false;
-            if (serial != null && serial.IsOpen)
-            {
-                System.Diagnostics.Stopwatch sn = new System.Diagnostics.Stopwatch();
-                
-                while (serial.BytesToRead < MbCount)
+                byte[] buf = GenerateRequest(addrMb, mB_Functions, addrMM, count, val);
+                byte[] respbuf = null;
+                if (serial.IsOpen)
                 {
-                    sn.Start();
-                    
-
-                    if (sn.ElapsedMilliseconds >= 250)
-                    {
-                        sn.Stop();
-                        simerr = true;
-                        break;
-                    }
-                }
-                if (!simerr)
-                {
-                    uint bytestoread = (uint)serial.BytesToRead;
-                    if (bytestoread != 0)
-                    {
-                        try
-                        {
-                            byte[] inbuf = new byte[(int)bytestoread];
-                            int bytesreaded = serial.Read(inbuf, 0, (int)bytestoread);
-
-                            if (MbCount == bytesreaded)
-                            {
-                                if (checkResponse(inbuf, (uint)bytesreaded))
-                                {
-                                    counterSucc++;
-                                    if (ReadResponse(AddrMMReq, MbFuncReq, inbuf, bytestoread))
-                                    {
-                                        respbuf = inbuf;
-                                    }
-                                }
-                            }
-
-                        }
-                        catch (Exception) { counterErr++; }
-                    }
+                    serial.Write(buf, 0, buf.Length);
                 }
                 else
                 {
-                    counterErr++;
+                    MutexIOMb_.Set();
+                    return respbuf;
                 }
+                counterSend++;
+            
+           
+                bool simerr = false;
+                if (serial != null && serial.IsOpen)
+                {
+                    System.Diagnostics.Stopwatch sn = new System.Diagnostics.Stopwatch();
+                
+                    while (serial.BytesToRead < MbCount)
+                    {
+                        sn.Start();
+                    
+
+                        if (sn.ElapsedMilliseconds >= 250)
+                        {
+                            sn.Stop();
+                            simerr = true;
+                            break;
+                        }
+                    }
+                    if (!simerr)
+                    {
+                        uint bytestoread = (uint)serial.BytesToRead;
+                        if (bytestoread != 0)
+                        {
+                            try
+                            {
+                                byte[] inbuf = new byte[(int)bytestoread];
+                                int bytesreaded = serial.Read(inbuf, 0, (int)bytestoread);
+
+                                if (MbCount == bytesreaded)
+                                {
+                                    if (checkResponse(inbuf, (uint)bytesreaded))
+                                    {
+                                        counterSucc++;
+                                        if (ReadResponse(AddrMMReq, MbFuncReq, inbuf, bytestoread))
+                                        {
+                                            respbuf = inbuf;
+                                        }
+                                    }
+                                }
+
+                            }
+                            catch (Exception) { counterErr++; }
+                        }
+                    }
+                    else
+                    {
+                        counterErr++;
+                    }
+                }
+                else
+                    counterErr++;
+                MutexIOMb_.Set();
+                return respbuf;
             }
-            else
-                counterErr++;
-            MutexIOMb_.Set();
-            return respbuf;
+            catch (Exception)
+            {
+                MutexIOMb_.Set();
+                throw;
+            }
         }
         public byte[] SendRequest(uint addrMb, MB_Functions mB_Functions, UInt16 addrMM, int count, UInt16[] val = null)
         {

@@ -7,11 +7,12 @@ using Stubs;
 namespace LyutikUpdater.Tests
 {
     /// <summary>
-    /// Пара виртуальных портов socat: на одном конце стенд устройства, другой - для программы
+    /// Пара виртуальных портов socat: на одном конце стенд устройства (или сам тест, когда mode null), другой - для программы
     /// </summary>
     sealed class DevicePair : IDisposable
     {
         public readonly string ProgramPort;
+        public readonly string DevicePort;
         public readonly LyutikDevice Device;
         readonly Process socat;
         readonly Thread thread;
@@ -19,12 +20,14 @@ namespace LyutikUpdater.Tests
         public DevicePair(string name, string mode, uint? serialNum = null)
         {
             ProgramPort = "/tmp/ttyLyutik-" + name;
-            string devicePort = "/tmp/ttyDevice-" + name;
+            string devicePort = DevicePort = "/tmp/ttyDevice-" + name;
             File.Delete(ProgramPort);
             File.Delete(devicePort);
             socat = Process.Start("socat", "pty,raw,echo=0,link=" + ProgramPort + " pty,raw,echo=0,link=" + devicePort);
             for (int i = 0; (i < 50) && !(File.Exists(ProgramPort) && File.Exists(devicePort)); i++)
                 Thread.Sleep(100);
+            if (mode == null)
+                return;
             Device = new LyutikDevice(devicePort, mode, serialNum);
             thread = new Thread(Device.Run);
             thread.Start();
@@ -32,8 +35,8 @@ namespace LyutikUpdater.Tests
 
         public void Dispose()
         {
-            Device.Stop();
-            thread.Join();
+            Device?.Stop();
+            thread?.Join();
             socat.Kill();
             socat.WaitForExit();
         }
