@@ -297,10 +297,10 @@ namespace BootloaderExample
                 return;
             }
 
-            string firmwareVersion;
+            string uid;
             string serialString;
             DateTime prodDate;
-            BootloaderHelper.getInfo(comPort, out firmwareVersion, out serialString, out prodDate);
+            BootloaderHelper.getInfo(comPort, out uid, out serialString, out prodDate);
             if (serialString.Length != 0)
             {
                 MessageBox.Show("В устройстве уже есть серийный номер: " + serialString, "Ошибка!");
@@ -326,7 +326,7 @@ namespace BootloaderExample
                 MessageBox.Show("Нет связи после записи серийника!", "Ошибка!");
                 return;
             }
-            BootloaderHelper.getInfo(comPort, out firmwareVersion, out serialString, out prodDate);
+            BootloaderHelper.getInfo(comPort, out uid, out serialString, out prodDate);
             if ((serialString != null) && (serialString.Length > 0))
             {
                 string message = "В устройство записан серийный номер: " + serialString;

@@ -139,7 +139,7 @@ namespace BootloaderExample
 
         }
 
-        public static byte[] getUid2(SerialPort comPort)
+        public static byte[] getUidFromDevInfo(SerialPort comPort)
         {
             byte[] uid = null;
             byte[] devInfoBinary = getDevInfo(comPort);

@@ -260,7 +260,7 @@ namespace BootloaderExample
             Thread.Sleep(100);
         }
 
-        public static void FTDI_setRest(SerialPort com_port, bool isDisable)
+        public static void FTDI_setReset(SerialPort com_port, bool isDisable)
         {
             com_port.RtsEnable = isDisable;
             Thread.Sleep(100);

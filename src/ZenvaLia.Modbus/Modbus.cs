@@ -190,7 +190,7 @@ namespace ZenvaLia.Modbus
                 counterSend++;
             
            
-                bool simerr = false;
+                bool timeout = false;
                 if (serial != null && serial.IsOpen)
                 {
                     System.Diagnostics.Stopwatch sn = new System.Diagnostics.Stopwatch();
@@ -203,11 +203,11 @@ namespace ZenvaLia.Modbus
                         if (sn.ElapsedMilliseconds >= 250)
                         {
                             sn.Stop();
-                            simerr = true;
+                            timeout = true;
                             break;
                         }
                     }
-                    if (!simerr)
+                    if (!timeout)
                     {
                         uint bytestoread = (uint)serial.BytesToRead;
                         if (bytestoread != 0)

@@ -131,7 +131,7 @@ namespace LyutikUpdater.Tests
             {
                 SerialPort port = BootloaderHelper.findAndOpenBootloaderConsole(pair.ProgramPort);
                 Assert.Equal(BitConverter.ToString(pair.Device.Uid).Replace('-', ' ').ToLowerInvariant(), BootloaderHelper.getUid(port));
-                Assert.Equal(pair.Device.Uid, BootloaderHelper.getUid2(port));
+                Assert.Equal(pair.Device.Uid, BootloaderHelper.getUidFromDevInfo(port));
                 ComPortHelper.close(port);
             }
         }
