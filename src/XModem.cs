@@ -85,7 +85,7 @@ namespace BootloaderExample
                     xmodem_send_resp(com_port, (byte)ASCII.NAK);
                     continue;
                 }
-                if (frame[0] == (byte)ASCII.EOT)
+                if (frame[XMODEM_PACKET_INDEX_TYPE] == (byte)ASCII.EOT)
                 {
                     xmodem_send_resp(com_port, (byte)ASCII.ACK);
                     break;
@@ -116,18 +116,18 @@ namespace BootloaderExample
         static byte[] xmodem_make_frame(byte seq_num, byte[] data)
         {
             byte[] frame = new byte[XMODEM_PACKET_SIZE_WITH_OVERHEAD];
-            frame[0] = (byte)ASCII.SOH;
-            frame[1] = (byte)seq_num;
-            frame[2] = (byte)~seq_num;
+            frame[XMODEM_PACKET_INDEX_TYPE] = (byte)ASCII.SOH;
+            frame[XMODEM_PACKET_INDEX_SEQNO] = seq_num;
+            frame[XMODEM_PACKET_INDEX_SEQNO_COMP] = (byte)~seq_num;
             byte chksum = 0;
             for (int i = 0; i < data.Length; i++)
             {
-                frame[3 + i] = data[i];
+                frame[XMODEM_PACKET_INDEX_DATA + i] = data[i];
                 chksum += data[i];
             }
             for (int i = data.Length; i < XMODEM_PACKET_SIZE; i++)
             {
-                frame[3 + i] = (byte)ASCII.EOF;
+                frame[XMODEM_PACKET_INDEX_DATA + i] = (byte)ASCII.EOF;
                 chksum += (byte)ASCII.EOF;
             }
             frame[XMODEM_PACKET_INDEX_CHECKSUM] = (byte)(chksum & 0xFF);
@@ -153,7 +153,7 @@ namespace BootloaderExample
             }
 
             int index = 0;
-            byte seq_num = (byte)0x01;
+            byte seq_num = 0x01;
             while (index < data.Length)
             {
                 byte[] packet = data.Skip(index).Take(XMODEM_PACKET_SIZE).ToArray();

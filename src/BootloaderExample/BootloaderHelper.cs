@@ -294,7 +294,7 @@ namespace BootloaderExample
                 return null;
             }
             byte[] devProdInfo = new byte[DEV_PROD_INFO_LEN];
-            Array.Copy(Encoding.ASCII.GetBytes("I-MT_DEV_SER#2\n\0"), devProdInfo, DEV_PROD_INFO_SIGN_DATA_OFFS);
+            Array.Copy(Encoding.ASCII.GetBytes("I-MT_DEV_SER#2\n\0"), devProdInfo, DEV_PROD_INFO_SIGNATURE_SIZE);
             Array.Copy(uid, 0, devProdInfo, DEV_INFO_UID_OFFSET, uid.Length);
             devProdInfo[28] = 0x01;  // Hard ver
             devProdInfo[29] = 0x03; // Soft ver
@@ -326,7 +326,7 @@ namespace BootloaderExample
             // RSA
 
             byte[] data = new byte[DEV_PROD_INFO_SIGN_DATA_SIZE];
-            Array.Copy(devProdInfo, DEV_INFO_UID_OFFSET, data, 0, data.Length);
+            Array.Copy(devProdInfo, DEV_PROD_INFO_SIGN_DATA_OFFS, data, 0, data.Length);
             byte[] sign = sign_createForBootloader(data);
             if ((sign == null)
                 || (sign.Length != DEV_PROD_INFO_SIGN_SIZE))
@@ -367,7 +367,7 @@ namespace BootloaderExample
             {
                 return BootloaderResult.ERR_BL_INVALID_SIGN;
             }
-            byte[] devProdInfo = createDevProdInfo(uid, (uint)serialNum, dateTime);
+            byte[] devProdInfo = createDevProdInfo(uid, serialNum, dateTime);
             if (devProdInfo == null)
             {
                 return BootloaderResult.ERR_CREATE_DEV_PROD_INFO;
