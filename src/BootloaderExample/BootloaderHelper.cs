@@ -3,8 +3,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Text;
 using System.Text.RegularExpressions;
-using ComPortHelper = BootloaderExample.ComPortHelper;
-using XModem = BootloaderExample.XModem;
 using System.Threading;
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -388,7 +386,7 @@ namespace BootloaderExample
         /// Запись файла бута в девайс и перезагрузка
         /// </summary>
         /// <param name="bootloader">Путь к файлу бута</param>
-        /// <param name="w">Дескриптор процесса бэк5граунда</param>
+        /// <param name="w">Дескриптор процесса бэкграунда</param>
         public static bool writeBootloader(string bootloader, BackgroundWorker w, ref int counter)
         {
             bool localRetCode = false;

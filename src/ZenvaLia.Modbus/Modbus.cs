@@ -77,8 +77,7 @@ namespace ZenvaLia.Modbus
 
         public byte[] GenerateRequest(uint addrMb,MB_Functions mB_Functions,UInt16 addrMM,int count,UInt16[] val=null)
         {
-            int size = 0;
-            size = 2 + 2 + 2 + 2;
+            int size = 2 + 2 + 2 + 2;
             if( mB_Functions == MB_Functions.MB_WRITE_MULTIPLE_REGISTERS )
             {
                 size += count*2 + 1;
@@ -142,8 +141,8 @@ namespace ZenvaLia.Modbus
                 case MB_Functions.MB_USER_FUNCTION_65:
                     {
                         buf[index++] = (byte)((addrMM & 0x00FF));
-                        buf[index++] = (byte)((0));
-                        buf[index++] = (byte)((0));
+                        buf[index++] = 0;
+                        buf[index++] = 0;
                     }
                     break;
                 case MB_Functions.MB_READ_COILS:
