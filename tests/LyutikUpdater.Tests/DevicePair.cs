@@ -20,15 +20,15 @@ namespace LyutikUpdater.Tests
         public DevicePair(string name, string mode, uint? serialNum = null)
         {
             ProgramPort = "/tmp/ttyLyutik-" + name;
-            string devicePort = DevicePort = "/tmp/ttyDevice-" + name;
+            DevicePort = "/tmp/ttyDevice-" + name;
             File.Delete(ProgramPort);
-            File.Delete(devicePort);
-            socat = Process.Start("socat", "pty,raw,echo=0,link=" + ProgramPort + " pty,raw,echo=0,link=" + devicePort);
-            for (int i = 0; (i < 50) && !(File.Exists(ProgramPort) && File.Exists(devicePort)); i++)
+            File.Delete(DevicePort);
+            socat = Process.Start("socat", "pty,raw,echo=0,link=" + ProgramPort + " pty,raw,echo=0,link=" + DevicePort);
+            for (int i = 0; (i < 50) && !(File.Exists(ProgramPort) && File.Exists(DevicePort)); i++)
                 Thread.Sleep(100);
             if (mode == null)
                 return;
-            Device = new LyutikDevice(devicePort, mode, serialNum);
+            Device = new LyutikDevice(DevicePort, mode, serialNum);
             thread = new Thread(Device.Run);
             thread.Start();
         }
