@@ -183,7 +183,6 @@ namespace ZenvaLia.Modbus
                 }
                 else
                 {
-                    MutexIOMb_.Set();
                     return respbuf;
                 }
                 counterSend++;
@@ -239,13 +238,11 @@ namespace ZenvaLia.Modbus
                 }
                 else
                     counterErr++;
-                MutexIOMb_.Set();
                 return respbuf;
             }
-            catch (Exception)
+            finally
             {
                 MutexIOMb_.Set();
-                throw;
             }
         }
         public byte[] SendRequest(uint addrMb, MB_Functions mB_Functions, UInt16 addrMM, int count, UInt16[] val = null)
